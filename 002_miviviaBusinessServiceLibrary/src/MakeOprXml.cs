@@ -186,7 +186,7 @@ namespace _mivivia_BusinessServiceLibrary
 
         private bool IsWapro(String sourceType)
         {
-            return ConfigurationUtils.IsWapro(sourceType);
+            return ConfigurationUtils.IsRalsavel(sourceType);
         }
 
         private string getDBDefaultPassword(String sourceType)

@@ -11,7 +11,7 @@ namespace _mivivia_BusinessServiceLibrary
         private ServiceHost serviceHost = null;
         private Logger logger = null;
 
-        public ServiceManager(Logger logger, string version)
+        public ServiceManager(Logger logger, string version = null)
         {
             this.logger = logger;
             this.version = version;
