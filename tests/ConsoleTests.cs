@@ -46,7 +46,8 @@ namespace Tests
                 File.WriteAllText(installation.DbcFile, PlainDbc);
 
                 Assert.Contains("DBC.XML has been succesfully ancrypted.", installation.Run("mono", "_mivivia_BusinessConsole.exe enc"));
-                Assert.Equal(PlainDbc, File.ReadAllText(installation.DbcFile + ".orig"));
+                // No plain copy with the credentials is left beside the encrypted file.
+                Assert.False(File.Exists(installation.DbcFile + ".orig"));
                 string encrypted = File.ReadAllText(installation.DbcFile);
                 Assert.False(encrypted.ToLower().StartsWith("<?xml"));
 

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using _mivivia_BusinessServiceLibrary;
 using Xunit;
 
@@ -75,6 +76,15 @@ namespace Tests
             // Data over 4000 characters goes as nvarchar(max).
             string city = new string('x', 5000);
             Assert.Equal("<Customers city=\"" + city + "\"></Customers>", PackerUtil.DeserializeRespond(Run("Customers", city), true));
+
+            // The tunnel and another caller at once: neither closes or replaces the other's connection.
+            string[] results = new string[200];
+            Thread other = new Thread(() => { for (int i = 0; i < 100; i++) results[i] = Run("__SQL__", "SELECT name FROM customers WHERE id = 2"); });
+            other.Start();
+            for (int i = 100; i < 200; i++) results[i] = Run("Customers", "Krakow");
+            other.Join();
+            Assert.All(results.Take(100), r => Assert.Equal("Beta S.A.", Table(r).Rows[0]["name"]));
+            Assert.All(results.Skip(100), r => Assert.Contains("Beta S.A.", PackerUtil.DeserializeRespond(r, true)));
         }
 
         [Fact]

@@ -43,12 +43,12 @@ namespace galbeRa {
 
 
         /// <summary>
-        /// The service is stopped before the base uninstall removes its registration, while the
-        /// name can still be resolved.
+        /// A running service is stopped before the base uninstall removes its registration, while
+        /// the name can still be resolved; Stop on a stopped service would throw.
         /// </summary>
         protected override void OnBeforeUninstall(IDictionary savedState) {
             ServiceController sc = new ServiceController(service.ServiceName);
-            sc.Stop();
+            if (sc.Status != ServiceControllerStatus.Stopped) sc.Stop();
             base.OnBeforeUninstall(savedState);
         }
     }

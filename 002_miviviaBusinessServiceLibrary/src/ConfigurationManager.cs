@@ -50,27 +50,27 @@ namespace _mivivia_BusinessServiceLibrary
 				else if (!DbcFileExists)
 				{ return DBCRec; }
 
-				//Deserialize DBC record to private DBCRec field
-				DBCRec = (TDBCRec)DeserializeObject(DbcFilePath, typeof(TDBCRec));
+				//Deserialize DBC record, cached in private DBCRec field once validated
+				TDBCRec LoadedDbcRec = (TDBCRec)DeserializeObject(DbcFilePath, typeof(TDBCRec));
 
 				//Perform validations on attributes
 				if (PerformValidation)
 				{
-					// The record is cached before these checks, so after a failed check a later
-					// call without forceReload returns it unvalidated.
-					if (string.IsNullOrEmpty(DBCRec.Identifier))
+					// A record that fails a check is not cached, so a later call reads the file again.
+					if (string.IsNullOrEmpty(LoadedDbcRec.Identifier))
 					{
 						throw new Exception("Nie zdefiniowano atrybutu Identifier w pliku Dbc!");
 					} //if (string.IsNullOrEmpty(DBCRec.Identifier))
-					if (string.IsNullOrEmpty(DBCRec.SourceIdent))
+					if (string.IsNullOrEmpty(LoadedDbcRec.SourceIdent))
 					{
 						throw new Exception("Nie zdefiniowano atrybutu SourceIdent w pliku Dbc!");
 					} //if (string.IsNullOrEmpty(DBCRec.SourceIdent))
-					if (string.IsNullOrEmpty(DBCRec.SourceType))
+					if (string.IsNullOrEmpty(LoadedDbcRec.SourceType))
 					{
 						throw new Exception("Nie zdefiniowano atrybutu SourceType w pliku Dbc!");
 					} //if (string.IsNullOrEmpty(DBCRec.SourceType))
 				} //if (PerformValidation)
+				DBCRec = LoadedDbcRec;
 			} //if (DBCRec == null)
 
 			return DBCRec;

@@ -204,6 +204,8 @@ ELSE
             return vSQLSTM;
         }
 
+        // One connection a thread, so that concurrent callers neither replace nor close another's.
+        [ThreadStatic]
         static SqlConnection cn = null;
 
         private static string InternalMakeOprXmlMethode_BusinessOperation(string aOperationName, string aBase64string, SqlConnection cn)

@@ -84,11 +84,12 @@ namespace BusinessConsole
             if (dbc.ToLower().StartsWith("<?xml"))
             {
                 // The current plain text is copied to ".orig" before the file is overwritten, so a
-                // failed or wrong encryption leaves a readable copy; a later run overwrites that
-                // copy.
+                // failed encryption leaves a readable copy; once the encrypted file is saved, the
+                // plain copy with its credentials is deleted.
                 SaveDBC(ConfigurationManager.GetDbcFilePath() + ".orig", dbc);
                 dbc = Encrypt(dbc);
                 SaveDBC(ConfigurationManager.GetDbcFilePath(), dbc);
+                File.Delete(ConfigurationManager.GetDbcFilePath() + ".orig");
 
                 Console.WriteLine("DBC.XML has been succesfully ancrypted.");
             }
@@ -109,8 +110,7 @@ namespace BusinessConsole
             }
             else
             {
-                // The encrypted text is backed up before decrypting, which also replaces any plain
-                // ".orig" left by an earlier encryption.
+                // The encrypted text is backed up to ".orig" before decrypting.
                 SaveDBC(ConfigurationManager.GetDbcFilePath() + ".orig", dbc);
                 dbc = Decrypt(dbc);
                 SaveDBC(ConfigurationManager.GetDbcFilePath(), dbc);
