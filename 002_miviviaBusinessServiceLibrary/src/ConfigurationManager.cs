@@ -60,15 +60,15 @@ namespace _mivivia_BusinessServiceLibrary
 					if (string.IsNullOrEmpty(LoadedDbcRec.Identifier))
 					{
 						throw new Exception("Nie zdefiniowano atrybutu Identifier w pliku Dbc!");
-					} //if (string.IsNullOrEmpty(DBCRec.Identifier))
+					} //if (string.IsNullOrEmpty(LoadedDbcRec.Identifier))
 					if (string.IsNullOrEmpty(LoadedDbcRec.SourceIdent))
 					{
 						throw new Exception("Nie zdefiniowano atrybutu SourceIdent w pliku Dbc!");
-					} //if (string.IsNullOrEmpty(DBCRec.SourceIdent))
+					} //if (string.IsNullOrEmpty(LoadedDbcRec.SourceIdent))
 					if (string.IsNullOrEmpty(LoadedDbcRec.SourceType))
 					{
 						throw new Exception("Nie zdefiniowano atrybutu SourceType w pliku Dbc!");
-					} //if (string.IsNullOrEmpty(DBCRec.SourceType))
+					} //if (string.IsNullOrEmpty(LoadedDbcRec.SourceType))
 				} //if (PerformValidation)
 				DBCRec = LoadedDbcRec;
 			} //if (DBCRec == null)
