@@ -124,7 +124,7 @@ namespace _mivivia_BusinessServiceLibrary
                 if (cn == null || cn.State == ConnectionState.Closed || cn.State == ConnectionState.Broken)
                 {
                     cn = new SqlConnection();
-                    csb.ApplicationName = "iBusiness Connector Service";
+                    csb.ApplicationName = ConfigurationEntries.cnServiceName;
                     csb.InitialCatalog = dbc.DataBaseName;
                     csb.DataSource = dbc.ServerName;
 
@@ -132,7 +132,7 @@ namespace _mivivia_BusinessServiceLibrary
                     csb.UserID = !string.IsNullOrEmpty(dbc.UserName) ? dbc.UserName : getDBDefaultUser(dbc.SourceType);
 
                     // default password
-                    csb.Password = csb.UserID != "waproking" ? (!string.IsNullOrEmpty(dbc.Password) ? dbc.Password : getDBDefaultPassword(dbc.SourceType)) : ConfigurationUtils.GetDataBaseTechPassword();
+                    csb.Password = csb.UserID != ConfigurationEntries.cnDataBaseTechUser ? (!string.IsNullOrEmpty(dbc.Password) ? dbc.Password : getDBDefaultPassword(dbc.SourceType)) : ConfigurationUtils.GetDataBaseTechPassword();
 
                     csb.ConnectTimeout = 5;
 
@@ -181,7 +181,7 @@ namespace _mivivia_BusinessServiceLibrary
         private string getDBDefaultUser(String sourceType)
         {
 
-                return IsWapro(sourceType) ? "waproking" : "ibusiness";
+            return IsWapro(sourceType) ? ConfigurationEntries.cnDataBaseTechUser : ConfigurationEntries.cnDataBaseTechUserPrivador;
         }
 
         private bool IsWapro(String sourceType)

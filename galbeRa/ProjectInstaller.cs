@@ -22,9 +22,9 @@ namespace galbeRa {
             // for during install.
             process.Account = ServiceAccount.LocalSystem;            
             service = new ServiceInstaller();
-            service.ServiceName = "iBusiness Connector Service";
-            service.DisplayName = "iBusiness Connector Service";
-            service.Description = "Handles communication between iBusiness mobile application and client site stored MS SQL Server database.";
+            service.ServiceName = ConfigurationEntries.cnServiceName;
+            service.DisplayName = ConfigurationEntries.cnServiceName;
+            service.Description = ConfigurationEntries.cnServiceDescription;
             service.StartType = ServiceStartMode.Automatic;
             Installers.Add(process);
             Installers.Add(service);

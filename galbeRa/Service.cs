@@ -50,7 +50,7 @@ namespace galbeRa {
         private EventLog GetEventLog() {
             // The source must be set before the existence check, since the check and creation use
             // this name.
-            EventLog.Source = "iBusiness Connector Service";
+            EventLog.Source = ConfigurationEntries.cnServiceName;
             // Creating an event source needs administrative rights; under LocalSystem the source
             // is registered in the Application log on first run.
             if (!EventLog.SourceExists(EventLog.Source)) EventLog.CreateEventSource(EventLog.Source, "Application");
