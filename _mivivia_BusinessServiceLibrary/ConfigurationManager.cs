@@ -165,24 +165,24 @@ namespace _mivivia_BusinessServiceLibrary
 
 		public static string GetDiagnosticInformation()
 		{
-			StringBuilder ClipboardText = new StringBuilder();
+			StringBuilder DiagnosticText = new StringBuilder();
 
-			ClipboardText.AppendLine("=== iBusiness Connector service information ===");
-			ClipboardText.AppendLine(String.Format("ServiceName: {0}", ConfigurationEntries.cnServiceName));
-			ClipboardText.AppendLine("ServiceStatus: Registered on DNS server, now running");
-			ClipboardText.AppendLine();
-			ClipboardText.AppendLine("=== DBC file stored data ===");
-			ClipboardText.AppendLine(String.Format("ServerName: {0}", DBCRec.ServerName));
-			ClipboardText.AppendLine(String.Format("UserName: {0}", DBCRec.UserName));
+			DiagnosticText.AppendLine("=== iBusiness Connector service information ===");
+			DiagnosticText.AppendLine(String.Format("ServiceName: {0}", ConfigurationEntries.cnServiceName));
+			DiagnosticText.AppendLine("ServiceStatus: Registered on DNS server, now running");
+			DiagnosticText.AppendLine();
+			DiagnosticText.AppendLine("=== DBC file stored data ===");
+			DiagnosticText.AppendLine(String.Format("ServerName: {0}", DBCRec.ServerName));
+			DiagnosticText.AppendLine(String.Format("UserName: {0}", DBCRec.UserName));
 			// Only a set password is masked; an empty one prints blank.
-			ClipboardText.AppendLine(String.Format("Password: {0}", String.IsNullOrEmpty(DBCRec.Password) ? String.Empty : "********"));
-			ClipboardText.AppendLine(String.Format("DataBaseName: {0}", DBCRec.DataBaseName));
-			ClipboardText.AppendLine(String.Format("Identyfier: {0}", DBCRec.Identifier));
-			ClipboardText.AppendLine(String.Format("SourceIdent: {0}", DBCRec.SourceIdent));
-			ClipboardText.AppendLine(String.Format("AdminEmial: {0}", DBCRec.AdminEmail));
-			ClipboardText.AppendLine(String.Format("IISUrl: {0}", DBCRec.IISUrl));
+			DiagnosticText.AppendLine(String.Format("Password: {0}", String.IsNullOrEmpty(DBCRec.Password) ? String.Empty : "********"));
+			DiagnosticText.AppendLine(String.Format("DataBaseName: {0}", DBCRec.DataBaseName));
+			DiagnosticText.AppendLine(String.Format("Identyfier: {0}", DBCRec.Identifier));
+			DiagnosticText.AppendLine(String.Format("SourceIdent: {0}", DBCRec.SourceIdent));
+			DiagnosticText.AppendLine(String.Format("AdminEmial: {0}", DBCRec.AdminEmail));
+			DiagnosticText.AppendLine(String.Format("IISUrl: {0}", DBCRec.IISUrl));
 
-			return ClipboardText.ToString();
+			return DiagnosticText.ToString();
 		} //GetDiagnosticInformation
 	} //ConfigurationManager
 } //_mivivia_BusinessServiceLibrary

@@ -152,9 +152,9 @@ namespace _mivivia_BusinessServiceLibrary
                         if (alternativeVersionIdent)
                         {
                             compress = false;
-                            System.Data.DataTable xx = InternalMakeOprXmlMethode_SQL_DataTable(OperationData, cn);
-                            if (xx != null && xx.Rows.Count > 0 && xx.Rows[0].ItemArray.Length > 0)
-                                retXML = xx.Rows[0][0].ToString();
+                            System.Data.DataTable versionTable = InternalMakeOprXmlMethode_SQL_DataTable(OperationData, cn);
+                            if (versionTable != null && versionTable.Rows.Count > 0 && versionTable.Rows[0].ItemArray.Length > 0)
+                                retXML = versionTable.Rows[0][0].ToString();
                         }
                         else
                             retXML = InternalMakeOprXmlMethode_SQL(OperationData, cn);
@@ -208,7 +208,7 @@ ELSE
         [ThreadStatic]
         static SqlConnection cn = null;
 
-        private static string InternalMakeOprXmlMethode_BusinessOperation(string aOperationName, string aBase64string, SqlConnection cn)
+        private static string InternalMakeOprXmlMethode_BusinessOperation(string aOperationName, string aOperationData, SqlConnection cn)
         {
             String vResultXML = "";
 
@@ -216,7 +216,7 @@ ELSE
 
             SqlCommand cmd = new SqlCommand(vSQLSTM, cn);
             cmd.Parameters.AddWithValue("@OperationName", (object)aOperationName ?? string.Empty);
-            cmd.Parameters.AddWithValue("@OperationData", (object)aBase64string ?? string.Empty);
+            cmd.Parameters.AddWithValue("@OperationData", (object)aOperationData ?? string.Empty);
 
             if (cmd.Connection.State == System.Data.ConnectionState.Closed)
             {
@@ -232,10 +232,10 @@ ELSE
 
                 if (xmlColumnIdx != -1)
                 {
-                    var xmlOuput = reader.GetString(xmlColumnIdx);
+                    var xmlOutput = reader.GetString(xmlColumnIdx);
 
-                    if (xmlOuput != null)
-                        vResultXML = xmlOuput.ToString();
+                    if (xmlOutput != null)
+                        vResultXML = xmlOutput;
                 }
             }
             finally
@@ -251,11 +251,11 @@ ELSE
             return vResultXML;
         }
 
-        private static DataTable InternalMakeOprXmlMethode_SQL_DataTable(string aBase64string, SqlConnection cn)
+        private static DataTable InternalMakeOprXmlMethode_SQL_DataTable(string aSQLSTM, SqlConnection cn)
         {
             string vSQLSTM = string.Format("{0}\n{1}"
                 , cnSetConnectionLanguageStmt
-                , aBase64string
+                , aSQLSTM
             );
 
             SqlCommand cmd = new SqlCommand(vSQLSTM, cn);
@@ -274,11 +274,11 @@ ELSE
             return tbl;
         }
 
-        private static string InternalMakeOprXmlMethode_SQL(string aBase64string, SqlConnection cn)
+        private static string InternalMakeOprXmlMethode_SQL(string aSQLSTM, SqlConnection cn)
         {
             String retXML;
 
-            DataTable tbl = InternalMakeOprXmlMethode_SQL_DataTable(aBase64string, cn);
+            DataTable tbl = InternalMakeOprXmlMethode_SQL_DataTable(aSQLSTM, cn);
 
             try
             {

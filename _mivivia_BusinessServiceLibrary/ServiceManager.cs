@@ -37,13 +37,13 @@ namespace _mivivia_BusinessServiceLibrary
 
             timer = new System.Timers.Timer();
             timer.Interval = 60 * 60 * 1000 * 24;
-            timer.Elapsed += new System.Timers.ElapsedEventHandler(timer_Click);
+            timer.Elapsed += new System.Timers.ElapsedEventHandler(timer_Elapsed);
             timer.Start();
 
             LogMessage("start");
         }
 
-        private void timer_Click(object sender, System.Timers.ElapsedEventArgs e)
+        private void timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             CheckUpdate();
         }
