@@ -215,8 +215,8 @@ ELSE
             string vSQLSTM = "Exec dbo.sl_BusinessOperation @OperationName, @OperationData";
 
             SqlCommand cmd = new SqlCommand(vSQLSTM, cn);
-            cmd.Parameters.AddWithValue("@OperationName", (object)aOperationName ?? string.Empty);
-            cmd.Parameters.AddWithValue("@OperationData", (object)aOperationData ?? string.Empty);
+            cmd.Parameters.AddWithValue("@OperationName", aOperationName ?? string.Empty);
+            cmd.Parameters.AddWithValue("@OperationData", aOperationData ?? string.Empty);
 
             if (cmd.Connection.State == System.Data.ConnectionState.Closed)
             {

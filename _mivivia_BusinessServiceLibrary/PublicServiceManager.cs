@@ -54,11 +54,9 @@ namespace _mivivia_BusinessServiceLibrary
 
 		public static string GetiBusinessVersion()
 		{
-			string Ibusiness_Version = "";
 			MakeOprXml makeOprXml = new MakeOprXml();
-			Ibusiness_Version = makeOprXml.GetiBusinessVersion();
-			return Ibusiness_Version;
-		} //getiBusinessVersion
+			return makeOprXml.GetiBusinessVersion();
+		} //GetiBusinessVersion
 
 		/// <summary>
 		/// Returns only if the first proxy creation throws; later errors are logged and polling
