@@ -51,8 +51,13 @@ namespace DirectoryServiceStandIn
                 catch (Exception ex)
                 {
                     Console.WriteLine("Request failed: " + ex.Message);
-                    Reply(context, 500, new XElement(Soap + "Envelope", new XElement(Soap + "Body", new XElement(Soap + "Fault",
-                        new XElement("faultcode", "s:Server"), new XElement("faultstring", ex.Message)))));
+                    // A client that has gone, such as a connector ended mid-request, gets no answer.
+                    try
+                    {
+                        Reply(context, 500, new XElement(Soap + "Envelope", new XElement(Soap + "Body", new XElement(Soap + "Fault",
+                            new XElement("faultcode", "s:Server"), new XElement("faultstring", ex.Message)))));
+                    }
+                    catch (Exception) { }
                 }
             }
         }
